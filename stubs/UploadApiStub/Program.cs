@@ -153,11 +153,6 @@ namespace UploadApiStub
                     headerEnd = i;
                     return next + 1;
                 }
-                if (next == part.Length)
-                {
-                    headerEnd = i;
-                    return next;
-                }
             }
             headerEnd = 0;
             return -1;
