@@ -37,7 +37,7 @@ namespace UploadApiStub
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                // One thread a request: the program's login probe opens a request and never sends
+                // One thread a request: the program's login probe may open a request and never send
                 // its body, which must not hold up the uploads after it.
                 new Thread(() => Handle(context)) { IsBackground = true }.Start();
             }
@@ -106,7 +106,7 @@ namespace UploadApiStub
             }
             catch (Exception ex)
             {
-                // A client that drops its request, as the login probe does, ends up here.
+                // A client that drops its request ends up here.
                 Console.WriteLine("Request not completed: {0}", ex.Message);
                 try { context.Response.Abort(); } catch { }
             }

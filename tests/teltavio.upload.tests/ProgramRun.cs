@@ -35,7 +35,8 @@ namespace teltavio.upload.tests
             if (apiKey == null) return;
             stub = Launch("mono", Quote(Path.Combine(root, "stubs", "UploadApiStub", "bin", configuration, "UploadApiStub.exe")) +
                                   " " + Port + " " + apiKey + " " + Quote(FullPath(@"received")), Dir);
-            Assert(WaitFor(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch (SocketException) { return false; } }), "the stand-in API did not start");
+            if (!WaitFor(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch (SocketException) { return false; } }))
+                throw new InvalidOperationException("the stand-in API did not start");
         }
 
         public string FullPath(string relative)
@@ -57,7 +58,7 @@ namespace teltavio.upload.tests
         public Process Program { get { return program; } }
 
         /// <summary>
-        /// Writes a file of at least ten bytes under the run's folder.
+        /// Writes a file under the run's folder; its default content is over ten bytes long.
         /// </summary>
         public void AddFile(string relative, string content = null)
         {
@@ -204,11 +205,6 @@ namespace teltavio.upload.tests
         static string Quote(string path)
         {
             return "\"" + path + "\"";
-        }
-
-        static void Assert(bool condition, string message)
-        {
-            if (!condition) throw new InvalidOperationException(message);
         }
     }
 }
