@@ -39,17 +39,24 @@ namespace teltavio.upload
                 catch (Exception ex)
                 {
                     logger.ErrorException(string.Format("Fout bij het laden van adapter voor mudule {0}", item.Name), ex);
-                    // One adapter that fails to load ends the whole round, and modules later in
-                    // the list are not processed until the next interval.
-                    return;
+                    // An adapter that fails to load skips only its own module in this round.
+                    continue;
                 }
 
-                //Upload alle files die klaarstaan
-                UploadFilesByAdapter(uAdapter);
-
-                // Disposed only after all its files are handled; an exception from
-                // UploadFilesByAdapter skips this call.
-                uAdapter.Dispose();
+                try
+                {
+                    //Upload alle files die klaarstaan
+                    UploadFilesByAdapter(uAdapter);
+                }
+                catch (Exception ex)
+                {
+                    logger.ErrorException(string.Format("Fout bij het uploaden voor module {0}", item.Name), ex);
+                }
+                finally
+                {
+                    // Disposed after all its files are handled, also when the upload failed.
+                    uAdapter.Dispose();
+                }
             }
         }
 
@@ -219,6 +226,9 @@ namespace teltavio.upload
             Stream requestStream = null;
             try
             {
+                // The probe needs the same TLS 1.2 as the uploads that follow it.
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 // The boundary comes from the current ticks in hex; it only has to be unlikely to
                 // appear in the body.
@@ -275,8 +285,7 @@ namespace teltavio.upload
 
             try
             {
-                // Sets TLS 1.2 for the whole process before the request is created, so the login
-                // probe before the first upload runs with the earlier setting.
+                // Sets TLS 1.2 for the whole process before the request is created.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();

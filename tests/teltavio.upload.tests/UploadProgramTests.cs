@@ -55,14 +55,18 @@ namespace teltavio.upload.tests
         {
             using (var run = new ProgramRun("other-key"))
             {
-                // A module whose adapter can't be loaded ends the round; it comes last so the
-                // first module still runs.
-                run.WriteConfig("key", null, Module("files", "File", run.Slot(1, "1")), Module("nothing", "Missing", run.Slot(1, "M")));
+                // A module whose adapter can't be loaded, or whose files can't be moved within its
+                // length limit, leaves the modules after it to run.
+                run.WriteConfig("key", null, Module("nothing", "Missing", run.Slot(1, "M")),
+                    Module("tooshort", "File", new Dictionary<string, string> { { "max.length.file.fullname", "10" } }, run.Slot(1, "T")),
+                    Module("files", "File", run.Slot(1, "1")));
                 run.AddFile(@"in1/a.pdf");
                 run.AddFile(@"inM/b.pdf");
+                run.AddFile(@"inT/t.pdf");
                 run.Start();
 
-                Assert.True(WaitFor(() => File.Exists(run.FullPath(@"fail1/a.pdf")) && run.Log.Contains("Fout bij het laden van adapter voor mudule nothing")), run.Log);
+                Assert.True(WaitFor(() => File.Exists(run.FullPath(@"fail1/a.pdf"))), run.Log);
+                Assert.Contains("Fout bij het laden van adapter voor mudule nothing", run.Log);
                 Assert.Contains("Credentials are not valid", run.Log);
                 Assert.Empty(run.Files("received"));
                 Assert.True(File.Exists(run.FullPath(@"inM/b.pdf")));
