@@ -42,7 +42,10 @@ namespace teltavio.upload
                              select x).FirstOrDefault();
 
                 if (type == null)
+                {
                     logger.Warn("Geconfigureerd type {0} is geen uploadModule.", uploadModule.Name);
+                    throw new teltavio.upload.definitions.Exceptions.AdapterException(string.Format("Geconfigureerd type {0} is geen uploadModule.", uploadModule.Name));
+                }
 
                 logger.Debug("Laden van library {0}", type.ToString());
                 uAdapter = Activator.CreateInstance(type) as teltavio.upload.definitions.IUploadAdapter;

@@ -93,8 +93,8 @@ namespace teltavio.upload.adapter
 
                 // An entry containing "*" accepts every file; otherwise the lower-cased extension,
                 // without its dot, only has to appear inside an entry, so "pdf" also matches a
-                // ".pd" file.
-                if (fileTypeList.Any(s => s.ToLower().Contains(fi.Extension.ToLower().Replace(".", "")) || s.Contains("*")))
+                // ".pd" file. A file without an extension passes "*" alone.
+                if (fileTypeList.Any(s => (fi.Extension.Length > 0 && s.ToLower().Contains(fi.Extension.ToLower().Replace(".", ""))) || s.Contains("*")))
                 {
                     if (fileSizeCheck(fi))
                     {

@@ -74,7 +74,9 @@ namespace teltavio.upload.definitions
             byte[] toSend = new byte[fi.Length];
             using (FileStream fs = fi.OpenRead())
             {
-                fs.Read(toSend, 0, (int)fs.Length);
+                int offset = 0, read;
+                while (offset < toSend.Length && (read = fs.Read(toSend, offset, toSend.Length - offset)) > 0)
+                    offset += read;
                 fs.Close();
             }
             return toSend;

@@ -69,9 +69,11 @@ namespace teltavio.upload.service
             {
                 var innerException = exception.InnerException as System.ComponentModel.Win32Exception;
                 // This code is E_FAIL, reported when uninstalling a service that is not installed.
-                // Any other install error is swallowed without a message.
+                // Any other uninstall error is rethrown.
                 if (innerException != null && innerException.ErrorCode == -2147467259)
                     Console.WriteLine("Service was not installed");
+                else
+                    throw;
             }
             FreeConsole();
         }
