@@ -31,7 +31,7 @@ namespace teltavio.upload.tests
         /// </summary>
         public ProgramRun(string apiKey)
         {
-            CopyFolder(Path.Combine(root, "001_teltavioupload", "bin", configuration), Path.Combine(Dir, "program"));
+            CopyFolder(Path.Combine(root, "teltavio.upload", "bin", configuration), Path.Combine(Dir, "program"));
             if (apiKey == null) return;
             stub = Launch("mono", Quote(Path.Combine(root, "stubs", "UploadApiStub", "bin", configuration, "UploadApiStub.exe")) +
                                   " " + Port + " " + apiKey + " " + Quote(FullPath(@"received")), Dir);
