@@ -74,7 +74,7 @@ namespace teltavio.upload
                     SleepIntermittently(totalSleepTime);
             }
 
-            System.Threading.Thread.CurrentThread.Abort();
+            Thread.CurrentThread.Abort();
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace teltavio.upload
             int curDelay = 1000; // 1 second delay
             while (serviceAllowedToRun && startTime < totalTime)
             {
-                System.Threading.Thread.Sleep(curDelay);
+                Thread.Sleep(curDelay);
                 startTime += curDelay;
             }
         }

@@ -1,5 +1,6 @@
 using teltavio.upload.definitions;
 using teltavio.upload.definitions.configuration;
+using teltavio.upload.definitions.Exceptions;
 using NLog;
 using System;
 using System.IO;
@@ -23,9 +24,9 @@ namespace teltavio.upload
         /// <returns>
         /// Upload adapter object.
         /// </returns>
-        public static teltavio.upload.definitions.IUploadAdapter GetConfiguredUploadAdapter(UploadModuleElement uploadModule)
+        public static IUploadAdapter GetConfiguredUploadAdapter(UploadModuleElement uploadModule)
         {
-            teltavio.upload.definitions.IUploadAdapter uAdapter = null;
+            IUploadAdapter uAdapter = null;
 
             try
             {
@@ -38,17 +39,17 @@ namespace teltavio.upload
                 // should hold only one such class.
                 Type type = (from x in a.GetTypes()
                              where x.IsClass &&
-                                   x.GetInterfaces().Contains(typeof(teltavio.upload.definitions.IUploadAdapter))
+                                   x.GetInterfaces().Contains(typeof(IUploadAdapter))
                              select x).FirstOrDefault();
 
                 if (type == null)
                 {
                     logger.Warn("Geconfigureerd type {0} is geen uploadModule.", uploadModule.Name);
-                    throw new teltavio.upload.definitions.Exceptions.AdapterException(string.Format("Geconfigureerd type {0} is geen uploadModule.", uploadModule.Name));
+                    throw new AdapterException(string.Format("Geconfigureerd type {0} is geen uploadModule.", uploadModule.Name));
                 }
 
                 logger.Debug("Laden van library {0}", type.ToString());
-                uAdapter = Activator.CreateInstance(type) as teltavio.upload.definitions.IUploadAdapter;
+                uAdapter = Activator.CreateInstance(type) as IUploadAdapter;
                 // The adapter gets its configuration element before it is returned, so callers can
                 // read adapter.config right away.
                 uAdapter.config = uploadModule;

@@ -1,3 +1,4 @@
+using teltavio.upload.definitions;
 using teltavio.upload.definitions.configuration;
 using NLog;
 using System;
@@ -15,7 +16,7 @@ namespace teltavio.upload
     internal static class UploadManager
     {
         private static Logger logger = LogManager.GetCurrentClassLogger();
-        public static teltavio.upload.definitions.configuration.UploadModuleElement config { get; set; }
+        public static UploadModuleElement config { get; set; }
 
         /// <summary>
         /// Upload de bestanden die klaar staan voor upload.
@@ -29,7 +30,7 @@ namespace teltavio.upload
             {
                 logger.Trace("Kijken welke bestanden klaarstaan voor upload");
 
-                teltavio.upload.definitions.IUploadAdapter uAdapter = null;
+                IUploadAdapter uAdapter = null;
 
                 try
                 {
@@ -64,7 +65,7 @@ namespace teltavio.upload
         /// Roep de adapter om bestanden te uploaden op basis van de configuratie.
         /// </summary>
         /// <param name="adapter">De adapter object.</param>
-        private static void UploadFilesByAdapter(teltavio.upload.definitions.IUploadAdapter adapter)
+        private static void UploadFilesByAdapter(IUploadAdapter adapter)
         {
             if (adapter == null) throw new ArgumentNullException("adapter");
 
@@ -104,12 +105,12 @@ namespace teltavio.upload
             //get combinations of IF adapter adapters
             for (int i = 1; i < 60; i++)
             {
-                if (!teltavio.upload.definitions.GeneralUtils.checkExistsConfigAdapter(adapter, i))
+                if (!GeneralUtils.checkExistsConfigAdapter(adapter, i))
                     continue;
 
                 string strI = i.ToString();
 
-                List<teltavio.upload.definitions.Document> files = adapter.UploadFiles(strI);
+                List<Document> files = adapter.UploadFiles(strI);
 
                 //Haal alle extra property settings op vanuit de configuratie
                 string[] extraFieldsUploadv = adapter.config.IsPartialSettingPresent("uploadadapter" + strI + ".file.");
@@ -155,7 +156,7 @@ namespace teltavio.upload
                         if (adapter.config.GetSetting("uploadadapter" + strI + ".fileoption.removeafterupload").Equals("1"))
                         {
                             //Verwijder het bestand na upload
-                            moveError = teltavio.upload.definitions.GeneralUtils.deleteFile(filesItem.FileFullPath);
+                            moveError = GeneralUtils.deleteFile(filesItem.FileFullPath);
                             if (moveError.Length > 0)
                             {
                                 logger.Error("Fout bij het verwijderen van de file {0} na de upload : {1}", filesItem.FileFullPath, moveError);
@@ -179,7 +180,7 @@ namespace teltavio.upload
                             // adapter's maximum length.
                             newLocation = adaptFileFullNameLength(newLocation, adapter);
 
-                            moveError = teltavio.upload.definitions.GeneralUtils.moveFile(filesItem.FileFullPath, newLocation);
+                            moveError = GeneralUtils.moveFile(filesItem.FileFullPath, newLocation);
                             if (moveError.Length > 0)
                             {
                                 logger.Error("Fout bij het verplaatsen van de file {0} na de upload: {1}", filesItem.FileFullPath, moveError);
@@ -199,7 +200,7 @@ namespace teltavio.upload
 
                         newLocation = adaptFileFullNameLength(newLocation, adapter);
 
-                        moveError = teltavio.upload.definitions.GeneralUtils.moveFile(filesItem.FileFullPath, newLocation);
+                        moveError = GeneralUtils.moveFile(filesItem.FileFullPath, newLocation);
                         if (moveError.Length > 0)
                         {
                             logger.Error("Fout bij het verplaatsen van de file {0} die niet is geupload: {1}", filesItem.FileFullPath, moveError);
@@ -229,13 +230,11 @@ namespace teltavio.upload
                 // The probe needs the same TLS 1.2 as the uploads that follow it.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 // The boundary comes from the current ticks in hex; it only has to be unlikely to
                 // appear in the body.
                 string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
-                byte[] endData = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
 
-                request = (HttpWebRequest)System.Net.WebRequest.Create(url);
+                request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.ContentType = "multipart/form-data; boundary=" + boundary;
                 request.Headers.Add(nvc);
@@ -293,10 +292,9 @@ namespace teltavio.upload
                 var contentType = "multipart/form-data";
 
                 string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
-                byte[] endData = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
 
                 // Open Web Request
-                request = (HttpWebRequest)System.Net.WebRequest.Create(url);
+                request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.ContentType = "multipart/form-data; boundary=" + boundary;
                 request.Headers.Add(nvc);
@@ -358,10 +356,8 @@ namespace teltavio.upload
                 // that into "3".
                 using (var response = (HttpWebResponse)GetResponseWithoutException(request))
                 {
-                    System.IO.StreamReader reader = null;
-                    string resultString = string.Empty;
-                    reader = new StreamReader(response.GetResponseStream());
-                    resultString = reader.ReadToEnd();
+                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                    string resultString = reader.ReadToEnd();
 
                     // The server can report bad credentials in the body even with status 200, so
                     // that case is also treated as a failure.
@@ -443,10 +439,6 @@ namespace teltavio.upload
             }
             catch (WebException webException)
             {
-                string str = webException.ToString();
-                string data = webException.Data.ToString();
-                string StackTrace = webException.StackTrace;
-                string Message = webException.Message;
                 return webException.Response;
             }
         }
@@ -499,7 +491,7 @@ namespace teltavio.upload
             DateTime datum;
             try
             {
-                FileInfo fileInfo = new System.IO.FileInfo(fileFullPath);
+                FileInfo fileInfo = new FileInfo(fileFullPath);
                 datum = fileInfo.LastWriteTime;
                 return datum.ToString("dd-MM-yyyy HH:mm");
             }
@@ -526,7 +518,7 @@ namespace teltavio.upload
             }
         }
 
-        private static string adaptFileFullNameLength(string fileFullName, teltavio.upload.definitions.IUploadAdapter adapter)
+        private static string adaptFileFullNameLength(string fileFullName, IUploadAdapter adapter)
         {
             if (fileFullName.Length <= adapter.getMaxLengthFileFullname())
                 return fileFullName;

@@ -30,7 +30,7 @@ namespace teltavio.upload.service
             } 
             else if (args.Contains("/d") || args.Contains("/debug"))
             {
-                teltavio.upload.BRADETECUpload bradetec = new teltavio.upload.BRADETECUpload();
+                BRADETECUpload bradetec = new BRADETECUpload();
                 // In debug mode Main returns right after starting, and the foreground worker
                 // thread keeps the process alive.
                 bradetec.Start();
@@ -40,7 +40,7 @@ namespace teltavio.upload.service
                 ServiceBase[] ServicesToRun;
                 ServicesToRun = new ServiceBase[]
                 {
-                    new teltavio.upload.BRADETECUpload()
+                    new BRADETECUpload()
                 };
                 ServiceBase.Run(ServicesToRun);
             }
