@@ -113,7 +113,7 @@ namespace teltavio.upload
                 List<Document> files = adapter.UploadFiles(strI);
 
                 //Haal alle extra property settings op vanuit de configuratie
-                string[] extraFieldsUploadv = adapter.config.IsPartialSettingPresent("uploadadapter" + strI + ".file.");
+                string[] extraFieldSettingNames = adapter.config.IsPartialSettingPresent("uploadadapter" + strI + ".file.");
 
                 foreach (var filesItem in files)
                 {
@@ -127,12 +127,12 @@ namespace teltavio.upload
                     extraFieldsUpload.Add("form", form);
 
                     //Voer extra velden toe die in de configuratie gedefineerd staan.
-                    for (int j = 0; j < extraFieldsUploadv.Length; j++)
+                    for (int j = 0; j < extraFieldSettingNames.Length; j++)
                     {
                         //Haal alleen het laatste stukje op en gebruik dat als fieldname
-                        string fieldname = extraFieldsUploadv[j].Substring(extraFieldsUploadv[j].LastIndexOf('.') + 1);
+                        string fieldname = extraFieldSettingNames[j].Substring(extraFieldSettingNames[j].LastIndexOf('.') + 1);
 
-                        form = adapter.config.GetSetting(extraFieldsUploadv[j]);
+                        form = adapter.config.GetSetting(extraFieldSettingNames[j]);
                         if (!string.IsNullOrEmpty(form))
                             extraFieldsUpload.Add(fieldname, form);
                     }
@@ -277,7 +277,7 @@ namespace teltavio.upload
         /// </returns>
         public static string HttpUploadFile(string url, string fileFullPath, string paramName, NameValueCollection nvc, Dictionary<string, string> extraFieldsUpload)
         {
-            string json_response = "2";
+            string uploadResult = "2";
 
             HttpWebRequest request = null;
             Stream requestStream = null;
@@ -368,7 +368,7 @@ namespace teltavio.upload
                         //het is niet gelukt om het bestand te uploaden
                         logger.Error(string.Format("Fout bij het uploaden van het bestand {0}. Error: {1}", fileFullPath, response.StatusCode));
 
-                        string resutlToTrace = string.Empty;
+                        string resultToTrace = string.Empty;
 
                         if (!CredsNotValid)
                         {
@@ -378,39 +378,39 @@ namespace teltavio.upload
                             Dictionary<string, string> dict = js.Deserialize<Dictionary<string, string>>(resultString);
 
                             if (dict.ContainsKey("status"))
-                                resutlToTrace = "status: " + dict["status"] + "   ";
+                                resultToTrace = "status: " + dict["status"] + "   ";
 
                             if (dict.ContainsKey("message"))
-                                resutlToTrace = resutlToTrace + "message: " + dict["message"] + "   ";
+                                resultToTrace = resultToTrace + "message: " + dict["message"] + "   ";
 
                             if (dict.ContainsKey("title"))
-                                resutlToTrace = resutlToTrace + "title: " + dict["title"] + "   ";
+                                resultToTrace = resultToTrace + "title: " + dict["title"] + "   ";
 
                             if (dict.ContainsKey("detail"))
-                                resutlToTrace = resutlToTrace + "detail: " + dict["detail"] + "   ";
+                                resultToTrace = resultToTrace + "detail: " + dict["detail"] + "   ";
                         }
                         else
                         {
-                            resutlToTrace = "Credentials are not valid";
+                            resultToTrace = "Credentials are not valid";
                         }
 
-                        if (resutlToTrace.Length == 0)
-                            resutlToTrace = response.ToString();
+                        if (resultToTrace.Length == 0)
+                            resultToTrace = response.ToString();
 
-                        logger.Error(string.Format("Fout bij het uploaden van het bestand {0}. Error: {1}", fileFullPath, resutlToTrace));
+                        logger.Error(string.Format("Fout bij het uploaden van het bestand {0}. Error: {1}", fileFullPath, resultToTrace));
 
-                        json_response = "2";
+                        uploadResult = "2";
                     }
                     else
                     {
-                        json_response = "1";
+                        uploadResult = "1";
                     }
                 }
 
             }
             catch (Exception ex)
             {
-                json_response = "3";
+                uploadResult = "3";
                 logger.ErrorException(string.Format("Fout bij het uploaden van het bestand {0}", fileFullPath), ex);
             }
             finally
@@ -421,7 +421,7 @@ namespace teltavio.upload
 
             }
 
-            return json_response;
+            return uploadResult;
         }
 
         /// <summary>
